@@ -1,0 +1,10 @@
+namespace Pipefish.Transport.SecureTcp
+{
+    public enum Method
+    {
+        Get,
+        Put,
+        Post,
+        Delete
+    }
+}

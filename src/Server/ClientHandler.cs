@@ -1,0 +1,4 @@
+namespace Pipefish.Transport.SecureTcp.Server
+{
+    public delegate void ClientHandler(IncomingRequest request, OutgoingResponse response);
+}
