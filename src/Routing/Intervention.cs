@@ -1,0 +1,8 @@
+namespace Pipefish.Transport.SecureTcp.Routing
+{
+    public enum Intervention
+    {
+        NotHandled,
+        ExceptionHandled
+    }
+}
