@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Pipefish.Core;
 using Pipefish.Transport.SecureTcp.MessageExchange.Server;
 using Xunit;
@@ -40,12 +42,19 @@ namespace Pipefish.Transport.SecureTcp.Tests
         }
 
         [Fact]
-        public void DequeueWaitsForMoreMessagesOnlyUpToTheWait()
+        public void DequeueWaitsForMoreMessagesUntilTheMaximumIsReady()
         {
-            Queue(1);
-            var started = DateTime.UtcNow;
-            Assert.Single(buffer.Dequeue(10, TimeSpan.FromMilliseconds(300)));
-            Assert.True(DateTime.UtcNow - started >= TimeSpan.FromMilliseconds(250));
+            var messages = Queue(1);
+            var late = TwoSpaces.Note("B", "A", "late");
+            new Thread(() =>
+            {
+                Thread.Sleep(100);
+                buffer.Accept(late);
+            }).Start();
+
+            var watch = Stopwatch.StartNew();
+            Assert.Equal(new[] { messages[0], late }, buffer.Dequeue(2, TimeSpan.FromSeconds(30)));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));
         }
 
         [Fact]
