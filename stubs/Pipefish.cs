@@ -62,9 +62,6 @@ namespace Pipefish
 
             lock (this.sync)
             {
-                if (this.subscriptions.ContainsKey(subscription.Name))
-                    throw new InvalidOperationException("A subscription named " + subscription.Name + " already exists");
-
                 this.subscriptions.Add(subscription.Name, subscription);
             }
         }

@@ -20,7 +20,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
 
         private Message[] Queue(int count)
         {
-            var messages = Enumerable.Range(0, count).Select(i => TwoSpaces.Note("B", "A", "message " + i)).ToArray();
+            var messages = Enumerable.Range(0, count).Select(i => TwoSpaces.CreateNote("B", "A", "message " + i)).ToArray();
             foreach (var message in messages)
                 buffer.Accept(message);
             return messages;
@@ -45,7 +45,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
         public void DequeueWaitsForMoreMessagesUntilTheMaximumIsReady()
         {
             var messages = Queue(1);
-            var late = TwoSpaces.Note("B", "A", "late");
+            var late = TwoSpaces.CreateNote("B", "A", "late");
             new Thread(() =>
             {
                 Thread.Sleep(100);
@@ -60,10 +60,10 @@ namespace Pipefish.Transport.SecureTcp.Tests
         [Fact]
         public void UntrackedExpiredMessageIsDroppedWithoutReplyAndCountedUntilRelease()
         {
-            var expired = TwoSpaces.Note("B", "A", "expired");
+            var expired = TwoSpaces.CreateNote("B", "A", "expired");
             expired.SetExpiresAt(DateTime.UtcNow.AddSeconds(-1));
             buffer.Accept(expired);
-            var fresh = TwoSpaces.Note("B", "A", "fresh");
+            var fresh = TwoSpaces.CreateNote("B", "A", "fresh");
             fresh.SetExpiresAt(DateTime.UtcNow.AddHours(1));
             buffer.Accept(fresh);
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using Pipefish.Transport.SecureTcp.Client;
 using Pipefish.Transport.SecureTcp.Routing;
 using Pipefish.Transport.SecureTcp.Server;
@@ -23,7 +25,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
             var router = new Router();
             router.Add(Method.Post, "/swap", (request, parameters, response) =>
             {
-                var point = Json.Deserialize<Point>(new System.IO.StreamReader(request.Content));
+                var point = Json.Deserialize<Point>(new StreamReader(request.Content));
                 response.SendJson(new Point { X = point.Y, Y = point.X });
             });
             server = TestHost.StartServer(router.BuildClientHandler(), out root);
@@ -54,7 +56,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
         public void UnexpectedServerThumbprintEndsInPipefishExceptionWithTheReason()
         {
             var request = new SecureTcpRequest(Method.Post, new Uri(root, "swap"), TestHost.StrangerCertificate.Thumbprint, new Point());
-            var logged = new System.Collections.Generic.List<string>();
+            var logged = new List<string>();
 
             var error = Assert.Throws<PipefishException>(() => new SecureTcpClient(TestHost.ClientCertificate, logged.Add).Send(request, response => { }));
 

@@ -17,12 +17,12 @@ namespace Pipefish.Transport.SecureTcp.Tests
         {
             using (var spaces = new TwoSpaces(FastPolling))
             {
-                var eager = TwoSpaces.Note("A", "B", "eager");
+                var eager = TwoSpaces.CreateNote("A", "B", "eager");
                 eager.SetSupportsEagerTransferReceipt(true);
                 spaces.StoreA.Store(eager);
                 for (var i = 0; i < 14; i++)
-                    spaces.StoreA.Store(TwoSpaces.Note("A", "B", "to B " + i));
-                spaces.StoreB.Store(TwoSpaces.Note("B", "A", "to A"));
+                    spaces.StoreA.Store(TwoSpaces.CreateNote("A", "B", "to B " + i));
+                spaces.StoreB.Store(TwoSpaces.CreateNote("B", "A", "to A"));
 
                 TestHost.WaitUntil(() => spaces.StoreB.GetMessages("B").Count == 15 && spaces.StoreA.GetMessages("A").Count == 2);
 
@@ -41,7 +41,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
             using (var spaces = new TwoSpaces(FastPolling))
             {
                 spaces.ServerB.RemoveEndpoint("A");
-                spaces.StoreA.Store(TwoSpaces.Note("A", "B", "refused"));
+                spaces.StoreA.Store(TwoSpaces.CreateNote("A", "B", "refused"));
 
                 TestHost.WaitUntil(() => spaces.ClientStatus().LastFailedConnectionAttempt != null);
 
@@ -58,7 +58,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
         {
             using (var spaces = new TwoSpaces(FastPolling, TestHost.StrangerCertificate.Thumbprint))
             {
-                spaces.StoreA.Store(TwoSpaces.Note("A", "B", "refused"));
+                spaces.StoreA.Store(TwoSpaces.CreateNote("A", "B", "refused"));
 
                 TestHost.WaitUntil(() => spaces.ServerStatus().LastFailedConnectionAttempt != null);
 
@@ -107,7 +107,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
                 Assert.Null(spaces.ServerStatus().LastSuccessfulConnectionAttempt);
                 Assert.EndsWith("The connection is idle and won't poll until an outgoing message is sent.", spaces.ClientStatus().Description);
 
-                spaces.StoreA.Store(TwoSpaces.Note("A", "B", "wake up"));
+                spaces.StoreA.Store(TwoSpaces.CreateNote("A", "B", "wake up"));
                 TestHost.WaitUntil(() => spaces.StoreB.GetMessages("B").Count == 1, 2);
             }
         }
@@ -117,7 +117,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
         {
             using (var spaces = new TwoSpaces(FastPolling, serve: false))
             {
-                var tracked = TwoSpaces.Note("A", "B", "too late");
+                var tracked = TwoSpaces.CreateNote("A", "B", "too late");
                 tracked.SetIsTracked(true);
                 tracked.SetExpiresAt(DateTime.UtcNow.AddMilliseconds(300));
                 spaces.StoreA.Store(tracked);
@@ -137,7 +137,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
         {
             using (var spaces = new TwoSpaces(FastPolling, serve: false))
             {
-                var tracked = TwoSpaces.Note("B", "A", "never collected");
+                var tracked = TwoSpaces.CreateNote("B", "A", "never collected");
                 tracked.SetIsTracked(true);
                 tracked.SetExpiresAt(DateTime.UtcNow.AddSeconds(1));
                 spaces.StoreB.Store(tracked);
@@ -159,9 +159,9 @@ namespace Pipefish.Transport.SecureTcp.Tests
         {
             using (var spaces = new TwoSpaces(FastPolling, serve: false))
             {
-                var toB = TwoSpaces.Note("A", "B", "revoked on the client");
+                var toB = TwoSpaces.CreateNote("A", "B", "revoked on the client");
                 spaces.StoreA.Store(toB);
-                var toA = TwoSpaces.Note("B", "A", "revoked on the server");
+                var toA = TwoSpaces.CreateNote("B", "A", "revoked on the server");
                 spaces.StoreB.Store(toA);
                 TestHost.WaitUntil(() => spaces.ClientStatus().BufferedMessageCount == 1);
 
@@ -183,11 +183,11 @@ namespace Pipefish.Transport.SecureTcp.Tests
             using (var spaces = new TwoSpaces(FastPolling))
             {
                 Assert.True(spaces.ClientA.RemoveEndpointMapping("B"));
-                spaces.StoreA.Store(TwoSpaces.Note("A", "B", "kept"));
+                spaces.StoreA.Store(TwoSpaces.CreateNote("A", "B", "kept"));
                 Assert.Single(spaces.StoreA.GetMessages("B"));
 
                 Assert.True(spaces.ServerB.RemoveEndpoint("A"));
-                spaces.StoreB.Store(TwoSpaces.Note("B", "A", "kept"));
+                spaces.StoreB.Store(TwoSpaces.CreateNote("B", "A", "kept"));
                 Assert.Single(spaces.StoreB.GetMessages("A"));
             }
         }
@@ -201,7 +201,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
             spaces.Dispose();
 
             Assert.False(connection.CanAccept);
-            spaces.StoreA.Store(TwoSpaces.Note("A", "B", "after dispose"));
+            spaces.StoreA.Store(TwoSpaces.CreateNote("A", "B", "after dispose"));
             Assert.Single(spaces.StoreA.GetMessages("B"));
         }
     }

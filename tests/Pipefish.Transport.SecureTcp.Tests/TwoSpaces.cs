@@ -42,7 +42,7 @@ namespace Pipefish.Transport.SecureTcp.Tests
             Connection = ClientA.AddEndpointMapping("A", TestHost.ClientCertificate, "B", TestHost.ServerCertificate.Thumbprint, root, pollingSequence);
         }
 
-        public static Message Note(string from, string to, string text)
+        public static Message CreateNote(string from, string to, string text)
         {
             return new Message(new ActorId("sender", from), new ActorId("receiver", to), new Note { Text = text });
         }
