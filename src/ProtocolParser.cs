@@ -12,6 +12,7 @@ namespace Pipefish.Transport.SecureTcp
     internal static class ProtocolParser
     {
         private const string NewLine = "\r\n";
+        private const int MaximumPreludeLength = 64 * 1024;
 
         public static IEnumerable<string> AcceptedProtocols
         {
@@ -107,6 +108,8 @@ namespace Pipefish.Transport.SecureTcp
 
                 byte b = (byte)value;
                 bytes.WriteByte(b);
+                if (bytes.Length > MaximumPreludeLength)
+                    throw new ProtocolViolationException("Header block is too long");
                 if (b == doubleNewLine[delimitterIndex])
                 {
                     ++delimitterIndex;

@@ -94,7 +94,7 @@ namespace Pipefish.Transport.SecureTcp.Client
 					using (var sslStream = new SslStream(htcpStream, false, val, UserCertificateSelectionCallback))
 					{
 						sslStream.AuthenticateAsClient(request.Uri.Host,
-							new X509Certificate2Collection(clientCertificate), SslProtocols.Tls, false);
+							new X509Certificate2Collection(clientCertificate), SslProtocols.Tls12 | SslProtocols.Tls13, false);
 
 						ProtocolParser.FormatRequest(sslStream, request.Method, request.Uri, request.Headers,
 							ProtocolParser.DefaultProtocol);

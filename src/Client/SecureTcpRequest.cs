@@ -32,7 +32,7 @@ namespace Pipefish.Transport.SecureTcp.Client
                     content.CopyTo(s);
                 };
             this.headers = new RequestHeaders();
-            if(content.Length != 0)
+            if(content.CanSeek && content.Length != 0)
                 this.headers.ContentLength = content.Length;
         }
 

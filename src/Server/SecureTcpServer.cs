@@ -135,7 +135,7 @@ namespace Pipefish.Transport.SecureTcp.Server
                                     return true;
                                 })))
                     {
-                        sslStream.AuthenticateAsServer(serverCertificate, true, SslProtocols.Tls, checkCertificateRevocation: false);
+                        sslStream.AuthenticateAsServer(serverCertificate, true, SslProtocols.Tls12 | SslProtocols.Tls13, checkCertificateRevocation: false);
                         ApplyProtocol(authorizationResult, client.Client.RemoteEndPoint, clientThumbprint, sslStream);
                     }
                 }
@@ -166,6 +166,7 @@ namespace Pipefish.Transport.SecureTcp.Server
             }
 
             var protocol = ProtocolParser.DefaultProtocol;
+            bool responseSent = false;
             try
             {
                 Method method;
@@ -180,7 +181,6 @@ namespace Pipefish.Transport.SecureTcp.Server
                     clientThumbprint,
                     requestHeaders,
                     new FixedLengthStream(clientStream, requestHeaders.ContentLength ?? 0));
-                bool responseSent = false;
                 var response = new OutgoingResponse(
                     (statusCode, headers, writeContent) =>
                     {
@@ -229,16 +229,22 @@ namespace Pipefish.Transport.SecureTcp.Server
             catch (ProtocolViolationException e)
             {
                 Log.Error(e, "Invalid request");
-                var responseHeaders = new ResponseHeaders { ContentType = "text/plain" };
-                ProtocolParser.FormatResponse(clientStream, StatusCode.BadRequest, responseHeaders, protocol);
-                var responseContent = Encoding.UTF8.GetBytes(e.Message);
-                clientStream.Write(responseContent, 0, responseContent.Length);
+                if (!responseSent)
+                {
+                    var responseHeaders = new ResponseHeaders { ContentType = "text/plain" };
+                    ProtocolParser.FormatResponse(clientStream, StatusCode.BadRequest, responseHeaders, protocol);
+                    var responseContent = Encoding.UTF8.GetBytes(e.Message);
+                    clientStream.Write(responseContent, 0, responseContent.Length);
+                }
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "Failed applying protocol");
-                var responseHeaders = new ResponseHeaders { ContentLength = 0 };
-                ProtocolParser.FormatResponse(clientStream, StatusCode.InternalServerError, responseHeaders, protocol);
+                if (!responseSent)
+                {
+                    var responseHeaders = new ResponseHeaders { ContentLength = 0 };
+                    ProtocolParser.FormatResponse(clientStream, StatusCode.InternalServerError, responseHeaders, protocol);
+                }
             }
         }
 

@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Text;
+using System.Threading.Tasks;
 using Pipefish.Transport.SecureTcp.Client;
 using Pipefish.Transport.SecureTcp.Routing;
 using Pipefish.Transport.SecureTcp.Server;
@@ -50,6 +56,41 @@ namespace Pipefish.Transport.SecureTcp.Tests
 
             Assert.Equal(2, swapped.X);
             Assert.Equal(1, swapped.Y);
+        }
+
+        [Fact]
+        public async Task ServerThatRequiresTls12IsReached()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var serving = Task.Run(() =>
+            {
+                using (var tcp = listener.AcceptTcpClient())
+                using (var ssl = new SslStream(tcp.GetStream()))
+                {
+                    ssl.AuthenticateAsServer(TestHost.ServerCertificate, false, SslProtocols.Tls12, false);
+                    Method method;
+                    Uri uri;
+                    RequestHeaders headers;
+                    string protocol;
+                    ProtocolParser.ParseRequest(ssl, out method, out uri, out headers, out protocol);
+                    var reply = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 2\r\n\r\nok");
+                    ssl.Write(reply, 0, reply.Length);
+                }
+            });
+            var request = new SecureTcpRequest(Method.Get, new Uri("https://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/"), TestHost.ServerCertificate.Thumbprint);
+
+            string text;
+            try
+            {
+                Assert.Equal(StatusCode.OK, TestHost.Send(TestHost.ClientCertificate, request, out text));
+                Assert.Equal("ok", text);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+            await serving;
         }
 
         [Fact]

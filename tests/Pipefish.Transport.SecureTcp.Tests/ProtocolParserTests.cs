@@ -46,5 +46,20 @@ namespace Pipefish.Transport.SecureTcp.Tests
             var error = Assert.Throws<ProtocolViolationException>(() => Parse(prelude, out method, out uri, out headers, out protocol));
             Assert.Equal(reason, error.Message);
         }
+
+        [Fact]
+        public void EndlessHeaderBlockIsRefusedBeforeItIsAllRead()
+        {
+            var stream = new MemoryStream(Encoding.ASCII.GetBytes("GET / HTTP/1.0\r\nHost: " + new string('a', 1024 * 1024)));
+            Method method;
+            Uri uri;
+            RequestHeaders headers;
+            string protocol;
+
+            var error = Assert.Throws<ProtocolViolationException>(() => ProtocolParser.ParseRequest(stream, out method, out uri, out headers, out protocol));
+
+            Assert.Equal("Header block is too long", error.Message);
+            Assert.True(stream.Position < stream.Length);
+        }
     }
 }

@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Pipefish.Transport.SecureTcp.Client;
 using Pipefish.Transport.SecureTcp.Routing;
 using Pipefish.Transport.SecureTcp.Server;
@@ -51,6 +56,19 @@ namespace Pipefish.Transport.SecureTcp.Tests
             var post = new SecureTcpRequest(Method.Post, new Uri(root, "echo"), TestHost.ServerCertificate.Thumbprint, "posted body");
             Assert.Equal(StatusCode.OK, TestHost.Send(TestHost.ClientCertificate, post, out text));
             Assert.Equal("posted body", text);
+        }
+
+        [Fact]
+        public void ClientOfferingOnlyTls12IsServed()
+        {
+            using (var tcp = new TcpClient(root.Host, root.Port))
+            using (var ssl = new SslStream(tcp.GetStream(), false, (sender, certificate, chain, errors) => true))
+            {
+                ssl.AuthenticateAsClient(root.Host, new X509CertificateCollection { TestHost.ClientCertificate }, SslProtocols.Tls12, false);
+                var request = Encoding.ASCII.GetBytes("GET /hello HTTP/1.0\r\n\r\n");
+                ssl.Write(request, 0, request.Length);
+                Assert.EndsWith("\r\n\r\nhello", new StreamReader(ssl).ReadToEnd());
+            }
         }
 
         [Fact]

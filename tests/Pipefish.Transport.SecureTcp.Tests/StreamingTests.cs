@@ -41,6 +41,15 @@ namespace Pipefish.Transport.SecureTcp.Tests
         }
 
         [Fact]
+        public void ReceiptIsExactlyTheDeclaredContentLength()
+        {
+            var request = new SecureTcpRequest(Method.Put, new Uri(root, "stream/v1"), TestHost.ServerCertificate.Thumbprint, "some bytes");
+
+            new SecureTcpClient(TestHost.ClientCertificate).Send(request, response =>
+                Assert.Equal(response.Headers.ContentLength, Encoding.UTF8.GetByteCount(response.ReadContentAsText())));
+        }
+
+        [Fact]
         public void StreamWithoutContentLengthIsBadRequest()
         {
             var request = new SecureTcpRequest(Method.Put, new Uri(root, "stream/v1"), TestHost.ServerCertificate.Thumbprint, stream => { });

@@ -93,7 +93,6 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
 			}
 			else if (!lastFailedExchange.HasValue || lastSuccessfulExchange > lastFailedExchange)
 			{
-				countExpiredSinceSuccessfulConnection = 0;
 				statusDescription = "The connection is functioning normally.";
 			}
 			else
@@ -158,6 +157,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
 								canStreamNextIteration = PerformExchange();
 								lastExchangeUtc = DateTime.UtcNow;
 								lastSuccessfulExchange = DateTimeOffset.Now;
+								countExpiredSinceSuccessfulConnection = 0;
 							}
 						}
 					}
@@ -328,6 +328,8 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
 			{
 				Thread.Sleep(20);
 			}
+
+			inputQueueReady.Dispose();
 		}
 
 		/// <inheritdoc />

@@ -15,6 +15,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
         readonly object sync = new object();
         readonly IDictionary<string, SecureClientQueue> clientQueues = new Dictionary<string, SecureClientQueue>();
         readonly Timer expiryCheckTimer;
+        bool disposed;
 
         public SecureTcpServerDistributor(IMessageStore store)
         {
@@ -44,7 +45,10 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
                 }
                 finally
                 {
-                    this.expiryCheckTimer.Change(ExpiryCheckInterval, TimeoutEx.InfiniteTimeSpan);
+                    if (!this.disposed)
+                    {
+                        this.expiryCheckTimer.Change(ExpiryCheckInterval, TimeoutEx.InfiniteTimeSpan);
+                    }
                 }
             }
         }
@@ -210,10 +214,17 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Server
 
         public void Dispose()
         {
-            var manualResetEvent = new ManualResetEvent(false);
-            if (this.expiryCheckTimer.Dispose(manualResetEvent))
+            lock (this.sync)
             {
-                manualResetEvent.WaitOne();
+                this.disposed = true;
+            }
+
+            using (var manualResetEvent = new ManualResetEvent(false))
+            {
+                if (this.expiryCheckTimer.Dispose(manualResetEvent))
+                {
+                    manualResetEvent.WaitOne();
+                }
             }
         }
     }

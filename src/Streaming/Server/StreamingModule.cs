@@ -44,7 +44,7 @@ namespace Pipefish.Transport.SecureTcp.Streaming.Server
             response.Send(stream =>
                 {
                     var streamWriter = new StreamWriter(stream, new UTF8Encoding(false));
-                    streamWriter.WriteLine(receiptJson);
+                    streamWriter.Write(receiptJson);
                     streamWriter.Flush();
 
                     stream.Flush();
