@@ -68,12 +68,9 @@ namespace Pipefish.Transport.SecureTcp.Tests
                 using (var tcp = listener.AcceptTcpClient())
                 using (var ssl = new SslStream(tcp.GetStream()))
                 {
+                    listener.Stop();
                     ssl.AuthenticateAsServer(TestHost.ServerCertificate, false, SslProtocols.Tls12, false);
-                    Method method;
-                    Uri uri;
-                    RequestHeaders headers;
-                    string protocol;
-                    ProtocolParser.ParseRequest(ssl, out method, out uri, out headers, out protocol);
+                    ProtocolParser.ParseRequest(ssl, out _, out _, out _, out _);
                     var reply = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 2\r\n\r\nok");
                     ssl.Write(reply, 0, reply.Length);
                 }
@@ -81,15 +78,8 @@ namespace Pipefish.Transport.SecureTcp.Tests
             var request = new SecureTcpRequest(Method.Get, new Uri("https://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/"), TestHost.ServerCertificate.Thumbprint);
 
             string text;
-            try
-            {
-                Assert.Equal(StatusCode.OK, TestHost.Send(TestHost.ClientCertificate, request, out text));
-                Assert.Equal("ok", text);
-            }
-            finally
-            {
-                listener.Stop();
-            }
+            Assert.Equal(StatusCode.OK, TestHost.Send(TestHost.ClientCertificate, request, out text));
+            Assert.Equal("ok", text);
             await serving;
         }
 

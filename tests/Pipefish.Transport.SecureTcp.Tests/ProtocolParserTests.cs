@@ -51,12 +51,8 @@ namespace Pipefish.Transport.SecureTcp.Tests
         public void EndlessHeaderBlockIsRefusedBeforeItIsAllRead()
         {
             var stream = new MemoryStream(Encoding.ASCII.GetBytes("GET / HTTP/1.0\r\nHost: " + new string('a', 1024 * 1024)));
-            Method method;
-            Uri uri;
-            RequestHeaders headers;
-            string protocol;
 
-            var error = Assert.Throws<ProtocolViolationException>(() => ProtocolParser.ParseRequest(stream, out method, out uri, out headers, out protocol));
+            var error = Assert.Throws<ProtocolViolationException>(() => ProtocolParser.ParseRequest(stream, out _, out _, out _, out _));
 
             Assert.Equal("Header block is too long", error.Message);
             Assert.True(stream.Position < stream.Length);
