@@ -89,9 +89,8 @@ namespace Pipefish.Transport.SecureTcp.Client
 						};
 					}
 
-					RemoteCertificateValidationCallback val = validationCallback;
-					using (var htcpStream = tcp.GetStream())
-					using (var sslStream = new SslStream(htcpStream, false, val, UserCertificateSelectionCallback))
+					using (var tcpStream = tcp.GetStream())
+					using (var sslStream = new SslStream(tcpStream, false, validationCallback, UserCertificateSelectionCallback))
 					{
 						sslStream.AuthenticateAsClient(request.Uri.Host,
 							new X509Certificate2Collection(clientCertificate), SslProtocols.Tls12 | SslProtocols.Tls13, false);
@@ -108,9 +107,9 @@ namespace Pipefish.Transport.SecureTcp.Client
 						StatusCode status;
 						string reason;
 						ResponseHeaders headers;
-						string serverThatResponded;
+						string protocol;
 
-						ProtocolParser.ParseResponse(sslStream, out status, out reason, out headers, out serverThatResponded);
+						ProtocolParser.ParseResponse(sslStream, out status, out reason, out headers, out protocol);
 
 						WriteToLog("Incoming response read");
 
@@ -127,7 +126,7 @@ namespace Pipefish.Transport.SecureTcp.Client
 				{
 					// Specific handling because these exceptions are frequently encountered
 					// due to our remote's requiring the use of a client certificate.
-					if (socketException.ErrorCode == 10053 || socketException.ErrorCode == 10054)
+					if (socketException.ErrorCode == (int)SocketError.ConnectionAborted || socketException.ErrorCode == (int)SocketError.ConnectionReset)
 					{
 						WriteToLog(@"The remote host aborted the connection. This can happen when the remote server does not trust the certificate that we provided.",
 							ioe);
@@ -168,18 +167,18 @@ namespace Pipefish.Transport.SecureTcp.Client
 
 		private TimeSpan SelectAppropriateTimeoutBasedOnMessageSize(SecureTcpRequest request)
 		{
-			var smallMessageTimeout = TimeSpan.FromMinutes(3);
+			var timeout = TimeSpan.FromMinutes(3);
 
 			var messageSize = request.Headers.ContentLength ?? 0;
 			if (messageSize >= (1024 * 1024))
 			{
-				smallMessageTimeout = TimeSpan.FromMinutes(180);
+				timeout = TimeSpan.FromMinutes(180);
 			}
 
 			WriteToLog(string.Format("Connecting. Outgoing message is: {0:n0} bytes, timeout for send and receive will be: {1}",
-				messageSize, smallMessageTimeout));
+				messageSize, timeout));
 
-			return smallMessageTimeout;
+			return timeout;
 		}
 
 		/// <summary>
