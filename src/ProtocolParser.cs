@@ -97,9 +97,9 @@ namespace Pipefish.Transport.SecureTcp
         /// reads until it finds two newlines together
         private static string ReadPrelude(Stream clientStream)
         {
-            const string delimitter = "\r\n\r\n";
-            var doubleNewLine = Encoding.UTF8.GetBytes(delimitter);
-            int delimitterIndex = 0;
+            const string delimiter = "\r\n\r\n";
+            var doubleNewLine = Encoding.UTF8.GetBytes(delimiter);
+            int delimiterIndex = 0;
             var bytes = new MemoryStream(100);
             for (; ; )
             {
@@ -110,16 +110,16 @@ namespace Pipefish.Transport.SecureTcp
                 bytes.WriteByte(b);
                 if (bytes.Length > MaximumPreludeLength)
                     throw new ProtocolViolationException("Header block is too long");
-                if (b == doubleNewLine[delimitterIndex])
+                if (b == doubleNewLine[delimiterIndex])
                 {
-                    ++delimitterIndex;
-                    if (delimitterIndex == doubleNewLine.Length)
+                    ++delimiterIndex;
+                    if (delimiterIndex == doubleNewLine.Length)
                     {
                         return Encoding.UTF8.GetString(bytes.ToArray());
                     }
                 }
                 else
-                    delimitterIndex = 0;
+                    delimiterIndex = 0;
             }
 
             try
@@ -149,9 +149,7 @@ namespace Pipefish.Transport.SecureTcp
                 text.AppendFormat("{0}: {1}{2}", pair.Key, pair.Value, NewLine);
             text.Append(NewLine);
 
-            var textString = text.ToString();
-
-            var bytes = Encoding.UTF8.GetBytes(textString);
+            var bytes = Encoding.UTF8.GetBytes(text.ToString());
             clientStream.Write(bytes, 0, bytes.Length);
         }
 
