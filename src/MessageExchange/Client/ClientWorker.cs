@@ -109,7 +109,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
 			var nextAttemptDueUtc = lastExchangeUtc + nextPollTimeSpan;
 			var now = DateTime.UtcNow;
 
-			var lastPollSpan = nextAttemptDueUtc - now;
+			var untilNextPoll = nextAttemptDueUtc - now;
 
 			if (nextPollTimeSpan == TimeoutEx.InfiniteTimeSpan)
 			{
@@ -117,7 +117,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
 			}
 			else if (!errorPauseUntil.HasValue || nextAttemptDueUtc >= errorPauseUntil)
 			{
-				statusDescription += string.Format(" The next scheduled poll is due in {0}.", Format.Moment(lastPollSpan));
+				statusDescription += string.Format(" The next scheduled poll is due in {0}.", Format.Moment(untilNextPoll));
 			}
 			else
 			{
@@ -374,7 +374,7 @@ namespace Pipefish.Transport.SecureTcp.MessageExchange.Client
 			}
 		}
 
-		public SecureTcp.ConnectionStatus GetStatus()
+		public ConnectionStatus GetStatus()
 		{
 			return DescribeStatus();
 		}
