@@ -97,9 +97,9 @@ namespace Pipefish.Transport.SecureTcp
         /// reads until it finds two newlines together
         private static string ReadPrelude(Stream clientStream)
         {
-            const string delimiter = "\r\n\r\n";
-            var doubleNewLine = Encoding.UTF8.GetBytes(delimiter);
-            int delimiterIndex = 0;
+            const string delimitter = "\r\n\r\n";
+            var doubleNewLine = Encoding.UTF8.GetBytes(delimitter);
+            int delimitterIndex = 0;
             var bytes = new MemoryStream(100);
             for (; ; )
             {
@@ -110,16 +110,16 @@ namespace Pipefish.Transport.SecureTcp
                 bytes.WriteByte(b);
                 if (bytes.Length > MaximumPreludeLength)
                     throw new ProtocolViolationException("Header block is too long");
-                if (b == doubleNewLine[delimiterIndex])
+                if (b == doubleNewLine[delimitterIndex])
                 {
-                    ++delimiterIndex;
-                    if (delimiterIndex == doubleNewLine.Length)
+                    ++delimitterIndex;
+                    if (delimitterIndex == doubleNewLine.Length)
                     {
                         return Encoding.UTF8.GetString(bytes.ToArray());
                     }
                 }
                 else
-                    delimiterIndex = 0;
+                    delimitterIndex = 0;
             }
 
             try
